@@ -1,0 +1,3 @@
+namespace LanraRio.Activity;
+
+public interface IFpsSource { FpsReading Read(int processId, string processName); }

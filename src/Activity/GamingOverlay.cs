@@ -1,0 +1,8 @@
+using System.Diagnostics;
+
+namespace LanraRio.Activity;
+
+public interface IGamingOverlay : IDisposable
+{
+    string Update(string text);
+}

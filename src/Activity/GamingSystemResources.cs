@@ -1,0 +1,3 @@
+namespace LanraRio.Activity;
+
+public interface IGpuTelemetrySource { GpuTelemetry Read(); }

@@ -1,0 +1,5 @@
+using System.Diagnostics;
+
+namespace LanraRio.Activity;
+
+public enum WorkspaceBuildCommand { Build, Test }

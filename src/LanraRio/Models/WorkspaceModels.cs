@@ -1,0 +1,12 @@
+using System.Text.Json.Serialization;
+using System.Windows;
+using LanraRio.Services;
+
+namespace LanraRio.Models;
+
+public sealed record WorkspaceProcessResult(
+    int? ExitCode,
+    string Output,
+    bool Cancelled,
+    bool TimedOut,
+    bool Truncated);
