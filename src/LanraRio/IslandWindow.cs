@@ -74,7 +74,7 @@ public class IslandWindow:Window{
         this.fpsSource=fpsSource??new RtssFpsSource();
         activityModes=activitySource==null?new ActivityModeController(
             new WindowsActivitySource(),TimeSpan.FromMilliseconds(750),
-            game:GameRecognition.MeasuredByRtss(this.fpsSource,_=>S.RtssAutoDetection&&IsFullscreenApp()))
+            isMeasuredGame:GameRecognition.MeasuredByRtss(this.fpsSource,_=>S.RtssAutoDetection&&IsFullscreenApp()))
             :new ActivityModeController(activitySource);
         gpuTelemetry=activitySource==null?new MahmGpuTelemetrySource():null;
         this.gamingOverlay=gamingOverlay??new RtssGamingOverlay();

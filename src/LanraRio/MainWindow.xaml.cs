@@ -20,7 +20,6 @@ using DataObject = System.Windows.DataObject;
 using DragDropEffects = System.Windows.DragDropEffects;
 using Grid = System.Windows.Controls.Grid;
 using ListViewItem = System.Windows.Controls.ListViewItem;
-using Localization = LanraRio.Core.Localization;
 using MessageBox = System.Windows.MessageBox;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;

@@ -94,6 +94,13 @@ public sealed partial class ProductivityWorkspace
         lock (gate) { var copy = state.Copy(); change(copy); Persist(copy); state = copy; }
     }
     public void Save() { lock (gate) Persist(state); }
+    private void Persist(State s)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var temporaryPath = path + ".tmp";
+        File.WriteAllText(temporaryPath, JsonSerializer.Serialize(s, new JsonSerializerOptions { WriteIndented = true }));
+        File.Move(temporaryPath, path, true);
+    }
 
     private static readonly object sharedGate = new();
     private static ProductivityWorkspace? shared;

@@ -82,11 +82,11 @@ public sealed class MahmGpuTelemetrySource : IGpuTelemetrySource
     private static GpuTelemetry Unavailable(string status, DateTimeOffset? polledAt = null)
         => new(
             TemperatureCelsius: null,
-            UsagePercent: null,
-            AdapterName: null,
+            UtilizationPercent: null,
+            Device: null,
             GpuIndex: null,
             PolledAt: polledAt,
-            SourceLabel: SourceLabel,
+            Source: SourceLabel,
             Status: status);
 
     internal static GpuTelemetry ReadSnapshot(

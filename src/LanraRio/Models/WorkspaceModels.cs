@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using System.Windows;
-using LanraRio.Services;
 
 namespace LanraRio.Models;
 

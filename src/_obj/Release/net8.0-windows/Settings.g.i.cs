@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text.Json;
 
 public class Settings {
+    public static class ActivityModes { public const string Auto = "Auto", Normal = "Normal", Gaming = "Gaming", Developer = "Developer"; }
     private static readonly string P = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LanraRio", "settings.json");
     public static Settings Current = Load(P);
     public string Accent = "#168CFF"; public string Background = "#000000";
