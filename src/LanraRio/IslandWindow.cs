@@ -325,7 +325,7 @@ public class IslandWindow:Window{
         if(pollProductivity&&!productivityErrorShown)
         {
             try{foreach(var task in ProductivityWorkspace.Shared.PollDue(DateTimeOffset.Now))Notify(task.Title,"Rappel de tâche");}
-            catch (Exception ex) when(ex is IOException or UnauthorizedAccessException or InvalidOperationException or System.Text.Json.JsonException)
+            catch (Exception ex) when(ex is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException or System.Text.Json.JsonException)
             {
                 productivityErrorShown=true;
                 Trace.TraceWarning("Rappels locaux indisponibles ({0}).",ex.GetType().Name);
@@ -473,7 +473,7 @@ public class IslandWindow:Window{
             if(tLeft<=TimeSpan.Zero)
             {
                 tRun=false;tLeft=TimeSpan.Zero;
-                if(focusHistory is var session&&session!=null){focusHistory=null;try{ProductivityWorkspace.Shared.RecordPomodoro(session.Value.Started,session.Value.Minutes,false,true);}catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or InvalidOperationException){Trace.TraceWarning("Historique de concentration non enregistré ({0}).",ex.GetType().Name);MessageBox.Show("La session est terminée mais son historique n’a pas pu être enregistré.","LanraRio");}}
+                if(focusHistory is var session&&session!=null){focusHistory=null;try{ProductivityWorkspace.Shared.RecordPomodoro(session.Value.Started,session.Value.Minutes,false,true);}catch(Exception ex) when(ex is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException){Trace.TraceWarning("Historique de concentration non enregistré ({0}).",ex.GetType().Name);MessageBox.Show("La session est terminée mais son historique n’a pas pu être enregistré.","LanraRio");}}
                 Notify("Minuteur terminé !","Session de concentration");
                 if(activityModes.Mode!=ActivityMode.Gaming)System.Media.SystemSounds.Asterisk.Play();
             }
