@@ -39,7 +39,7 @@ public sealed class CalendarCompanion : IDisposable
     public async Task RefreshAsync(bool enabled)
     {
         if (disposed || !enabled || loading || clock() < nextRefresh) return;
-        if (service.Accounts.Count == 0) { agenda = Array.Empty<GoogleAgendaEvent>(); return; }
+        if (service.Accounts.Count == 0) { agenda = Array.Empty<GoogleAgendaEvent>(); Status = ""; return; }
         loading = true; int current = revision;
         try
         {
