@@ -4,5 +4,5 @@ namespace LanraRio.Activity;
 
 public interface IGamingOverlay : IDisposable
 {
-    string Update(string text);
+    string Update(string? text);
 }
