@@ -178,7 +178,7 @@ public sealed class SettingsWindow : Window
         return row;
     }
 
-    // Save() normalizes the order lists into new lists: read them again after every move.
+    // Every Save() normalizes the order lists into new lists: read the current one at each move.
     private void Order<T>(string label, Func<List<T>> list, Func<T, string> name)
     {
         Caption(label);
@@ -190,7 +190,7 @@ public sealed class SettingsWindow : Window
             for (var i = 0; i < items.Count; i++)
             {
                 var index = i;
-                void Move(int offset) { (items[index], items[index + offset]) = (items[index + offset], items[index]); Save(); Fill(); }
+                void Move(int offset) { var current = list(); (current[index], current[index + offset]) = (current[index + offset], current[index]); Save(); Fill(); }
                 rows.Children.Add(Row(name(items[index]), ("▲", "Monter", index > 0, () => Move(-1)), ("▼", "Descendre", index < items.Count - 1, () => Move(1))));
             }
         }
