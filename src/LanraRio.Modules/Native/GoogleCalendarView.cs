@@ -221,9 +221,9 @@ public sealed class GoogleCalendarView : UserControl
         agenda = Array.Empty<GoogleAgendaEvent>();
         incomplete = false;
         page = 0;
+        nextRefresh = DateTimeOffset.MinValue;
         RenderAccounts();
         RenderEvents();
-        nextRefresh = DateTimeOffset.MinValue;
         if (!busy) _ = RefreshAsync(true);
     });
 
