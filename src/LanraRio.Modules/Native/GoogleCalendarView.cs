@@ -290,7 +290,7 @@ public sealed class GoogleCalendarView : UserControl
             catch (OperationCanceledException) { if (IsLoaded) SetStatus("Opération annulée. Vos comptes existants sont conservés."); }
             catch (GoogleCalendarException error) { Trace.TraceWarning("Opération Google Calendar refusée."); if (IsLoaded) SetStatus(error.Message, true); }
             catch (Exception error) { Trace.TraceWarning("Opération Google Calendar impossible ({0}).", error.GetType().Name); if (IsLoaded) SetStatus("Impossible de modifier la connexion Google. Vérifiez votre connexion et l’autorisation du compte, puis réessayez.", true); }
-            finally { operation = null; busy = false; cancel.Visibility = Visibility.Collapsed; RenderAccounts(); }
+            finally { operation = null; busy = false; if (!succeeded) nextRefresh = DateTimeOffset.UtcNow.AddMinutes(1); cancel.Visibility = Visibility.Collapsed; RenderAccounts(); }
             if (succeeded && IsLoaded && showAgenda) await RefreshAsync(true);
         }
         finally { cancellation?.Dispose(); }
