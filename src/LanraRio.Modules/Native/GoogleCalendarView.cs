@@ -311,7 +311,6 @@ public sealed class GoogleCalendarView : UserControl
         {
             agenda = Array.Empty<GoogleAgendaEvent>(); RenderEvents();
             SetStatus(service.ConfigurationError ?? "Connectez votre premier compte Google pour afficher votre agenda.", service.ConfigurationError is not null);
-            nextRefresh = DateTimeOffset.UtcNow.AddMinutes(1);
             return;
         }
         long version = revision;
