@@ -324,7 +324,7 @@ public class IslandWindow:Window{
         _=RefreshCalendarCompanionAsync();
         if(pollProductivity&&!productivityErrorShown)
         {
-            try{foreach(var task in ProductivityWorkspace.Shared.PollDue(DateTimeOffset.Now))Notify(task.Title,"Rappel de tâche");}
+            try{var due=ProductivityWorkspace.Shared.PollDue(DateTimeOffset.Now);if(due.Count>0)Notify(string.Join("\n",due.Select(task=>task.Title)),"Rappel de tâche");}
             catch (Exception ex) when(ex is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException or System.Text.Json.JsonException)
             {
                 productivityErrorShown=true;
@@ -340,7 +340,7 @@ public class IslandWindow:Window{
         if(closed)return;
         mini.ToolTip=string.IsNullOrEmpty(calendarCompanion.Status)?null:calendarCompanion.Status;
         if(!S.CalendarReminders)return;
-        foreach(var e in calendarCompanion.DueReminders())Notify($"{e.Start:HH:mm} · {e.Title}","Rendez-vous dans 10 minutes");
+        var meetings=calendarCompanion.DueReminders().Select(e=>$"{e.Start:HH:mm} · {e.Title}").ToArray();if(meetings.Length>0)Notify(string.Join("\n",meetings),"Rendez-vous dans 10 minutes");
     }
 
     void UpdateActivityText()
