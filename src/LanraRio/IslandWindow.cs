@@ -322,7 +322,7 @@ public class IslandWindow:Window{
         else{fpsHistory.Reset();fpsSummary=null;gpuSnapshot=null;}
         UpdateActivityText();UpdateGamingOverlay();
         _=RefreshCalendarCompanionAsync();
-        if(pollProductivity&&!productivityErrorShown)
+        if(pollProductivity&&!productivityErrorShown&&activityModes.Mode!=ActivityMode.Gaming)
         {
             try{var due=ProductivityWorkspace.Shared.PollDue(DateTimeOffset.Now);if(due.Count>0)Notify(string.Join("\n",due.Select(task=>task.Title)),"Rappel de tâche");}
             catch (Exception ex) when(ex is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException or System.Text.Json.JsonException)
@@ -339,7 +339,7 @@ public class IslandWindow:Window{
         await calendarCompanion.RefreshAsync(S.CalendarCompact||S.CalendarReminders);
         if(closed)return;
         mini.ToolTip=string.IsNullOrEmpty(calendarCompanion.Status)?null:calendarCompanion.Status;
-        if(!S.CalendarReminders)return;
+        if(!S.CalendarReminders||activityModes.Mode==ActivityMode.Gaming)return;
         var meetings=calendarCompanion.DueReminders().Select(e=>$"{e.Start:HH:mm} · {e.Title}").ToArray();if(meetings.Length>0)Notify(string.Join("\n",meetings),"Rendez-vous dans 10 minutes");
     }
 
