@@ -657,7 +657,7 @@ public class IslandWindow:Window{
                 foreach(var b in mediaButtons)b.IsEnabled=(string)b.ToolTip switch{"Piste précédente"=>controls.IsPreviousEnabled,"Piste suivante"=>controls.IsNextEnabled,_=>controls.IsPlayPauseToggleEnabled};
                 var timeline=s.GetTimelineProperties();updatingMediaPosition=true;
                 mediaPosition.Maximum=Math.Max(1,timeline.EndTime.TotalSeconds);mediaPosition.Value=Math.Clamp(timeline.Position.TotalSeconds,0,mediaPosition.Maximum);mediaPosition.IsEnabled=controls.IsPlaybackPositionEnabled;mediaPosition.Visibility=mediaTime.Visibility=Visibility.Visible;waveform.Visibility=Visibility.Visible;waveform.Progress=mediaPosition.Value/Math.Max(1,mediaPosition.Maximum);waveform.InvalidateVisual();
-                updatingMediaPosition=false;mediaTime.Text=$"{timeline.Position:mm\\:ss} / {timeline.EndTime:mm\\:ss}";
+                updatingMediaPosition=false;mediaTime.Text=$"{(int)timeline.Position.TotalMinutes:00}:{timeline.Position.Seconds:00} / {(int)timeline.EndTime.TotalMinutes:00}:{timeline.EndTime.Seconds:00}";
                 if(artworkTrack!=m.Title+m.Artist)
                 {
                     artworkTrack=m.Title+m.Artist;albumArt.Source=null;albumArt.Visibility=Visibility.Collapsed;
