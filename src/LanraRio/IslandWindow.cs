@@ -512,10 +512,11 @@ public class IslandWindow:Window{
         // Ne pas dépasser la largeur de l'écran, convertie des pixels physiques en unités WPF.
         var dpi=VisualTreeHelper.GetDpi(this);
         w=Math.Min(w,display.Width/dpi.DpiScaleX);
-        double expandedHeight=Math.Min(ExpandedHeight(Math.Min(S.ExpandedW,display.Width/dpi.DpiScaleX)),Math.Max(24,display.Height/dpi.DpiScaleY-S.TopOffset));
+        double maxHeight=Math.Max(24,display.Height/dpi.DpiScaleY-S.TopOffset);
+        double expandedHeight=Math.Min(ExpandedHeight(Math.Min(S.ExpandedW,display.Width/dpi.DpiScaleX)),maxHeight);
         double ht=exp?expandedHeight:notif?S.CollapsedH+30:S.CollapsedH;
         // Ne pas dépasser la hauteur de l'écran sous la marge supérieure.
-        ht=Math.Min(ht,Math.Max(24,display.Height/dpi.DpiScaleY-S.TopOffset));
+        ht=Math.Min(ht,maxHeight);
         if(Math.Abs(w-targetW)>.1||Math.Abs(ht-targetH)>.1)
         {
             targetW=w;targetH=ht;
