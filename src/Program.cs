@@ -1,137 +1,26 @@
-using System.Data;
-using System.Diagnostics;
-using System.Net.Http;
-using System.Security.Cryptography;
 using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Threading;
 
-namespace LanraRio;
-
-public sealed class CalendarCompanion : IDisposable
+static class Program
 {
-    private readonly IGoogleCalendarService service;
-    private readonly Func<DateTimeOffset> clock;
-    private readonly CancellationTokenSource cancellation = new();
-    private readonly HashSet<string> reminded = new(StringComparer.Ordinal);
-    private readonly Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
-    private IReadOnlyList<GoogleAgendaEvent> agenda = Array.Empty<GoogleAgendaEvent>();
-    private DateTimeOffset nextRefresh; private bool loading; private bool disposed; private int revision;
-    public string Status { get; private set; } = "";
-    public GoogleAgendaEvent? Next => agenda.FirstOrDefault(item => !item.AllDay && item.End > clock());
-
-    public CalendarCompanion(IGoogleCalendarService service, Func<DateTimeOffset>? clock = null)
+    [STAThread]
+    static void Main()
     {
-        this.service = service; this.clock = clock ?? (() => DateTimeOffset.Now);
-        service.AccountsChanged += AccountsChanged;
-    }
+        using var mutex = new Mutex(true, "LanraRio_Single", out bool created);
+        if (!created) return;
 
-    private void AccountsChanged(object? sender, EventArgs e)
-    {
-        if (!dispatcher.CheckAccess()) { dispatcher.InvokeAsync(() => AccountsChanged(sender, e)); return; }
-        if (disposed) return;
-        revision++; agenda = Array.Empty<GoogleAgendaEvent>(); nextRefresh = DateTimeOffset.MinValue;
-    }
-
-    public async Task RefreshAsync(bool enabled)
-    {
-        if (disposed || !enabled || loading || clock() < nextRefresh) return;
-        if (service.Accounts.Count == 0) { agenda = Array.Empty<GoogleAgendaEvent>(); Status = ""; return; }
-        loading = true; int current = revision;
+        Diagnostics.Initialize();
         try
         {
-            var items = await service.GetAgendaAsync(cancellation.Token);
-            if (disposed || current != revision) return;
-            agenda = items.Events.OrderBy(item => item.Start).ToArray(); Status = string.Join("\n", items.Warnings);
-            nextRefresh = clock().AddMinutes(items.Warnings.Count > 0 ? 1 : 2);
+            var app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
+            Diagnostics.Attach(app);
+            var window = new IslandWindow();
+            app.MainWindow = window;
+            window.Show();
+            app.Run();
         }
-        catch (OperationCanceledException) when (disposed) { }
         catch (Exception ex)
         {
-            Trace.TraceWarning("Actualisation du prochain rendez-vous impossible ({0}).", ex.GetType().Name);
-            Status = "Agenda non actualisé. Vérifiez votre connexion ou reconnectez le compte Google.";
-            nextRefresh = clock().AddMinutes(1);
-        }
-        finally { loading = false; }
-    }
-
-    public IEnumerable<GoogleAgendaEvent> DueReminders()
-    {
-        var now = clock();
-        foreach (var item in agenda.Where(item => !item.AllDay && item.Start > now && item.Start <= now.AddMinutes(10)))
-        {
-            var key = item.AccountId + ":" + item.Id + ":" + item.Start.ToUnixTimeSeconds();
-            if (!reminded.Add(key)) continue;
-            yield return item;
-        }
-        if (reminded.Count > 2048) reminded.IntersectWith(agenda.Select(item => item.AccountId + ":" + item.Id + ":" + item.Start.ToUnixTimeSeconds()));
-    }
-
-    public string CompactText()
-    {
-        var next = Next; if (next is null) return "";
-        var lead = next.Start - clock();
-        string time = lead <= TimeSpan.Zero ? "En cours" : lead.TotalMinutes < 60 ? $"Dans {Math.Ceiling(lead.TotalMinutes):0} min" : next.Start.ToString("ddd HH:mm");
-        return time + " · " + next.Title;
-    }
-    public static bool IsMeetingLink(string? value)
-        => Uri.TryCreate(value, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps && uri.UserInfo.Length == 0 && uri.IsDefaultPort && (uri.Host == "meet.google.com" || uri.Host == "teams.microsoft.com" || uri.Host == "teams.live.com" || uri.Host == "zoom.us" || uri.Host.EndsWith(".zoom.us", StringComparison.OrdinalIgnoreCase));
-    public void Dispose() { disposed = true; service.AccountsChanged -= AccountsChanged; cancellation.Cancel(); cancellation.Dispose(); }
-}
-public sealed record IslandCommand(string Title, string Keywords, Action Execute);
-
-public sealed class CommandPalette : Window
-{
-    private readonly IReadOnlyList<IslandCommand> commands;
-    private readonly TextBox query = new() { Margin = new Thickness(0, 12, 0, 12), FontSize = 16 };
-    private readonly ListBox results = new()
-    {
-        DisplayMemberPath = nameof(IslandCommand.Title), MinHeight = 180,
-        Foreground = Brushes.White, Background = new SolidColorBrush(Color.FromRgb(9, 9, 12)),
-        BorderBrush = new SolidColorBrush(Color.FromRgb(43, 43, 50)), Padding = new Thickness(6)
-    };
-
-    public CommandPalette(IReadOnlyList<IslandCommand> commands)
-    {
-        this.commands = commands;
-        UiTheme.Apply(this);
-        Title = "LanraRio — Commandes"; Width = 580; Height = 440; MinWidth = 360;
-        WindowStartupLocation = WindowStartupLocation.CenterScreen; Background = new SolidColorBrush(Color.FromRgb(5, 5, 8)); Foreground = Brushes.White;
-        var root = new DockPanel { Margin = new Thickness(22) };
-        var header = new StackPanel();
-        header.Children.Add(new TextBlock { Text = "COMMANDES RAPIDES", FontSize = 20, FontWeight = FontWeights.SemiBold });
-        header.Children.Add(query);
-        DockPanel.SetDock(header, Dock.Top); root.Children.Add(header); root.Children.Add(results); Content = root;
-        AutomationProperties.SetName(query, "Rechercher une commande");
-        query.TextChanged += (_, _) => Refresh(); results.MouseDoubleClick += (_, _) => RunSelected();
-        PreviewKeyDown += (_, e) => {
-            if (e.Key == Key.Escape) { Close(); e.Handled = true; }
-            if (e.Key == Key.Enter) { RunSelected(); e.Handled = true; }
-            if (e.Key is Key.Up or Key.Down)
-            {
-                results.SelectedIndex = Math.Clamp(results.SelectedIndex + (e.Key == Key.Down ? 1 : -1), 0, Math.Max(0, results.Items.Count - 1));
-                if (results.SelectedItem is not null) results.ScrollIntoView(results.SelectedItem); e.Handled = true;
-            }
-        };
-        Loaded += (_, _) => query.Focus(); Refresh();
-    }
-
-    public static IEnumerable<IslandCommand> Filter(IEnumerable<IslandCommand> commands, string query)
-        => commands.Where(command => query.Split(' ', StringSplitOptions.RemoveEmptyEntries).All(word =>
-            (command.Title + " " + command.Keywords).Contains(word, StringComparison.CurrentCultureIgnoreCase)));
-
-    private void Refresh() { results.ItemsSource = Filter(commands, query.Text).ToArray(); results.SelectedIndex = results.Items.Count > 0 ? 0 : -1; }
-
-    private void RunSelected()
-    {
-        if (results.SelectedItem is not IslandCommand command) return; Close();
-        try { command.Execute(); } catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception or System.IO.IOException or UnauthorizedAccessException)
-        {
-            Trace.TraceWarning("Commande LanraRio impossible ({0}).", ex.GetType().Name);
-            MessageBox.Show("Impossible d’exécuter cette commande. Vérifiez la ressource et ses autorisations.", "LanraRio", MessageBoxButton.OK, MessageBoxImage.Warning);
+            Diagnostics.Fatal(ex);
         }
     }
 }
