@@ -50,13 +50,13 @@ internal static class Native
     {
         public uint Len;
         public uint Load;
-        public ulong A;
-        public ulong B;
-        public ulong C;
-        public ulong D;
-        public ulong E;
-        public ulong F;
-        public ulong G;
+        public ulong TotalPhys;
+        public ulong AvailPhys;
+        public ulong TotalPageFile;
+        public ulong AvailPageFile;
+        public ulong TotalVirtual;
+        public ulong AvailVirtual;
+        public ulong AvailExtendedVirtual;
     }
 
     public struct POINT
