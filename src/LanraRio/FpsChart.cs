@@ -3,7 +3,7 @@ using System.Windows.Media;
 
 public sealed class FpsChart : FrameworkElement
 {
-    public System.Collections.Generic.IReadOnlyList<double> Values { get; set; } = Array.Empty<double>();
+    public IReadOnlyList<double> Values { get; set; } = Array.Empty<double>();
     public Brush Accent { get; set; } = Brushes.DodgerBlue;
 
     protected override void OnRender(DrawingContext drawing)
