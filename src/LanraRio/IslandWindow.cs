@@ -141,7 +141,7 @@ public class IslandWindow:Window{
         try{S.Save();notesDirty=false;}
         catch(Exception error){MessageBox.Show("Impossible d'enregistrer les notes :\n"+error.Message,"LanraRio",MessageBoxButton.OK,MessageBoxImage.Error);}
     }
-    static Color C(string hex,Color fb){try{return(Color)ColorConverter.ConvertFromString(hex);}catch{return fb;}}
+    static Color ParseColor(string hex,Color fallback){try{return(Color)ColorConverter.ConvertFromString(hex);}catch{return fallback;}}
     static Brush Glass(byte a=40)=>new SolidColorBrush(Color.FromArgb(a,220,228,255));
     static Brush Surface(byte a=18)=>new SolidColorBrush(Color.FromArgb(a,220,228,255));
     public void Notify(string t,string category="LanraRio"){if(!S.NotifyEnabled||activityModes.Mode==ActivityMode.Gaming)return;toast.Text=t;notificationTitle.Text=category;nStart=DateTime.Now;nUntil=nStart.AddSeconds(S.NotifySeconds);}
@@ -179,7 +179,7 @@ public class IslandWindow:Window{
     }
     Button Btn(string c,Action a,double wd=34){var b=new Button{Content=c,MinWidth=wd,Height=30,Margin=new Thickness(0,5,6,0),Padding=new Thickness(9,0,9,0),Background=Surface(22),Foreground=Brushes.White,BorderThickness=new Thickness(0),FontSize=12,FontWeight=FontWeights.Medium};b.Click+=(_,_)=>a();return b;}
     Button IconButton(string glyph,Action action,string label,double size=30){var b=Btn(glyph,action,size);b.Width=b.Height=size;b.Padding=new Thickness(0);b.FontFamily=new FontFamily(IconFont);b.FontSize=13;b.ToolTip=label;AutomationProperties.SetName(b,label);return b;}
-    Button MB(string c,Func<GlobalSystemMediaTransportControlsSession,Windows.Foundation.IAsyncOperation<bool>> a)
+    Button MediaButton(string c,Func<GlobalSystemMediaTransportControlsSession,Windows.Foundation.IAsyncOperation<bool>> a)
     {
         var b=Btn(c,async()=>{try{var s=mgr?.GetCurrentSession();if(s!=null&&!await a(s))Notify("Commande non prise en charge par ce lecteur","LanraRio");}catch(Exception ex){Trace.TraceWarning(ex.Message);Notify("Commande multimédia indisponible","LanraRio");}},34);
         b.IsEnabled=mgr?.GetCurrentSession()!=null;
@@ -194,11 +194,11 @@ public class IslandWindow:Window{
         effectiveMonitorDevice=EffectiveMonitorDevice();
         display=DesktopPlacement.Selected(effectiveMonitorDevice);
         PlaceWindow();
-        desktop?.UpdateShortcut(S.GlobalShortcut);var bg=C(S.Background,Ink);
+        desktop?.UpdateShortcut(S.GlobalShortcut);var bg=ParseColor(S.Background,Ink);
         root.Background=new LinearGradientBrush(Color.FromArgb((byte)(S.Opacity*255),bg.R,bg.G,bg.B),Color.FromArgb((byte)(S.Opacity*255),(byte)Math.Min(255,bg.R+16),(byte)Math.Min(255,bg.G+16),(byte)Math.Min(255,bg.B+16)),new Point(0,0),new Point(1,1));
         root.CornerRadius=new CornerRadius(S.CornerRadius);
         root.BorderThickness=new Thickness(1);
-        accentColor=C(S.Accent,Color.FromRgb(22,140,255));
+        accentColor=ParseColor(S.Accent,Color.FromRgb(22,140,255));
         acc=new SolidColorBrush(accentColor);
         Resources["AccentBrush"]=acc;
         root.BorderBrush=new LinearGradientBrush(Color.FromArgb(90,accentColor.R,accentColor.G,accentColor.B),Color.FromArgb(35,accentColor.R,accentColor.G,accentColor.B),90);
@@ -231,7 +231,7 @@ public class IslandWindow:Window{
         body.Children.Clear();
         int n=(S.ShowMedia?1:0)+(S.ShowStats?1:0)+(S.ShowNotes?1:0);body.Columns=page==0&&!(S.Layout=="Stack"||(S.Layout=="Auto"&&S.ExpandedW<500))?Math.Max(1,n):1;
         if(page==0){
-            if(mediaPanel==null){playBtn=MB("\uE768",s=>s.TryTogglePlayPauseAsync());playBtn.FontFamily=new FontFamily(IconFont);playBtn.FontSize=14;var btns=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Center,Margin=new Thickness(0,1,0,0)};btns.Children.Add(MB("\uE892",s=>s.TrySkipPreviousAsync()));btns.Children.Add(playBtn);btns.Children.Add(MB("\uE893",s=>s.TrySkipNextAsync()));foreach(Button b in btns.Children.OfType<Button>()){b.FontFamily=new FontFamily(IconFont);b.FontSize=12;b.MinWidth=b.Width=28;b.Height=26;b.Padding=new Thickness(0);b.Margin=new Thickness(2,3,2,0);b.Background=Brushes.Transparent;}playBtn.Background=Surface(26);var mediaInfo=new StackPanel();mediaInfo.Children.Add(WidgetHeader("\uE8D6","MUSIQUE"));
+            if(mediaPanel==null){playBtn=MediaButton("\uE768",s=>s.TryTogglePlayPauseAsync());playBtn.FontFamily=new FontFamily(IconFont);playBtn.FontSize=14;var btns=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Center,Margin=new Thickness(0,1,0,0)};btns.Children.Add(MediaButton("\uE892",s=>s.TrySkipPreviousAsync()));btns.Children.Add(playBtn);btns.Children.Add(MediaButton("\uE893",s=>s.TrySkipNextAsync()));foreach(Button b in btns.Children.OfType<Button>()){b.FontFamily=new FontFamily(IconFont);b.FontSize=12;b.MinWidth=b.Width=28;b.Height=26;b.Padding=new Thickness(0);b.Margin=new Thickness(2,3,2,0);b.Background=Brushes.Transparent;}playBtn.Background=Surface(26);var mediaInfo=new StackPanel();mediaInfo.Children.Add(WidgetHeader("\uE8D6","MUSIQUE"));
                 var mediaRow=new Grid();mediaRow.ColumnDefinitions.Add(new(){Width=GridLength.Auto});mediaRow.ColumnDefinitions.Add(new());var artFrame=new Grid{Width=42,Height=42};
                 artFrame.Children.Add(new TextBlock{Text="\uE8D6",FontFamily=new FontFamily(IconFont),FontSize=20,Foreground=Glass(150),HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center});
                 albumArt.Width=albumArt.Height=42;artFrame.Children.Add(albumArt);artFrame.Clip=new RectangleGeometry(new Rect(0,0,42,42),10,10);
