@@ -498,7 +498,7 @@ public class IslandWindow:Window{
     }
     // --- boucle rapide (~30 FPS) : interactions, animation et texte compact ---
     double ExpandedHeight(double width){var usableWidth=Math.Max(1,(width-28)/Math.Max(1,body.Columns));double tallest=0;foreach(UIElement child in body.Children){child.Measure(new Size(usableWidth,double.PositiveInfinity));tallest=Math.Max(tallest,child.DesiredSize.Height);}return Math.Max(S.ExpandedH,Math.Ceiling(tallest*Math.Ceiling(body.Children.Count/(double)Math.Max(1,body.Columns))+48));}
-    void Tick(object a,EventArgs e)
+    void Tick(object sender,EventArgs e)
     {
         var h=new WindowInteropHelper(this).Handle;bool over;
         if(Native.GetCursorPos(out var p)&&Native.GetWindowRect(h,out var r))over=p.X>=r.L-8&&p.X<=r.R+8 && p.Y>=r.T-8 && p.Y<=r.B+8;else over=false;
@@ -529,7 +529,7 @@ public class IslandWindow:Window{
         double prog=Math.Clamp((Height-S.CollapsedH)/Math.Max(1,expandedHeight-S.CollapsedH),0,1);
         bool showContent=exp||(!notif&&prog>.02);
         body.Opacity=prog*prog;body.Visibility=showContent?Visibility.Visible:Visibility.Collapsed;bodyScroll.Visibility=showContent?Visibility.Visible:Visibility.Collapsed;body.IsHitTestVisible=exp&&prog>.8;
-        var vis=S.Use24h?"HH:mm":"h:mm";if(S.ShowSeconds)vis+=":ss";if(!S.Use24h)vis+=" tt";
+        var clockFormat=S.Use24h?"HH:mm":"h:mm";if(S.ShowSeconds)clockFormat+=":ss";if(!S.Use24h)clockFormat+=" tt";
         string miniText=CompactText();bool miniShouldShow=!exp&&!notif&&miniText.Length>0;
         header.Height=Math.Min(notif&&!exp?54:28,Math.Max(14,Height-10));
         brandName.Visibility=exp&&Width>=440?Visibility.Visible:Visibility.Collapsed;
@@ -541,7 +541,7 @@ public class IslandWindow:Window{
         toast.Visibility=(notif&&!exp)?Visibility.Visible:Visibility.Collapsed;
         clock.MaxWidth=exp?Math.Max(40,(Width-tabs.ActualWidth-150)/2):miniShouldShow?0:double.PositiveInfinity;
         if(mini.Text!=miniText)mini.Text=miniText;
-        var clockText=now.ToString(vis)+(S.ShowDate&&exp&&Width>=600?"  "+now.ToString("ddd d MMM"):"");
+        var clockText=now.ToString(clockFormat)+(S.ShowDate&&exp&&Width>=600?"  "+now.ToString("ddd d MMM"):"");
         if(clock.Text!=clockText)clock.Text=clockText;
         // Le texte des notifications apparaît en fondu. Mettre a jour Opacity
         // a chaque image force inutilement WPF a recalculer l'arbre visuel,
