@@ -36,7 +36,7 @@ public class IslandWindow:Window{
     readonly PlaybackWaveform waveform=new(){Height=18,Margin=new Thickness(0,7,0,0),IsHitTestVisible=false};
     readonly TimerRing timerRing=new(){Width=54,Height=54};
     TextBlock clipboardEmpty=new(),clipboardPageLabel=new();
-    DateTime nStart,nUntil;
+    DateTime notificationUntil;
     List<string> clips=[];
     string lastClip;bool clipInit,lastAC;string lastTitle="",mediaMini="";
     StackPanel tabs=new(){Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Center};
@@ -144,7 +144,7 @@ public class IslandWindow:Window{
     static Color ParseColor(string hex,Color fallback){try{return(Color)ColorConverter.ConvertFromString(hex);}catch{return fallback;}}
     static Brush Glass(byte a=40)=>new SolidColorBrush(Color.FromArgb(a,220,228,255));
     static Brush Surface(byte a=18)=>new SolidColorBrush(Color.FromArgb(a,220,228,255));
-    public void Notify(string t,string category="LanraRio"){if(!S.NotifyEnabled||activityModes.Mode==ActivityMode.Gaming)return;toast.Text=t;notificationTitle.Text=category;nStart=DateTime.Now;nUntil=nStart.AddSeconds(S.NotifySeconds);}
+    public void Notify(string text,string category="LanraRio"){if(!S.NotifyEnabled||activityModes.Mode==ActivityMode.Gaming)return;toast.Text=text;notificationTitle.Text=category;notificationUntil=DateTime.Now.AddSeconds(S.NotifySeconds);}
     void BuildUI(){
         var g=new Grid{Margin=new Thickness(10,1,10,1),ClipToBounds=true};
         g.RowDefinitions.Add(new(){Height=GridLength.Auto});g.RowDefinitions.Add(new());
@@ -314,7 +314,7 @@ public class IslandWindow:Window{
     void UpdateActivity()
     {
         if(closed)return;
-        if(activityModes.Update(S)&&activityModes.Mode==ActivityMode.Gaming){nUntil=DateTime.MinValue;if(!pinned)Keyboard.ClearFocus();}
+        if(activityModes.Update(S)&&activityModes.Mode==ActivityMode.Gaming){notificationUntil=DateTime.MinValue;if(!pinned)Keyboard.ClearFocus();}
         string monitor=EffectiveMonitorDevice();
         if(effectiveMonitorDevice!=monitor){effectiveMonitorDevice=monitor;display=DesktopPlacement.Selected(monitor);PlaceWindow();}
         fpsReading=activityModes.Mode==ActivityMode.Gaming?fpsSource.Read(activityModes.TargetProcessId,activityModes.TargetProcessName):new(null,"Activez le mode Gaming pour mesurer les FPS du jeu au premier plan.");
@@ -391,7 +391,7 @@ public class IslandWindow:Window{
         activityDetails.Foreground=Glass(180);activityDetails.FontSize=12;activityDetails.TextWrapping=TextWrapping.Wrap;activityDetails.Margin=new Thickness(0,8,0,12);
         dock.Children.Add(activityTitle);dock.Children.Add(activityDetails);
         var modes=new WrapPanel();
-        foreach(var item in new[]{("Auto","Auto"),("Normal","Normal"),("Gaming","Gaming"),("Developer","Developer")}){var b=Btn(item.Item1,()=>{S.ActivityMode=item.Item2;nUntil=DateTime.MinValue;SaveSettings();Apply();UpdateActivity();},58);AutomationProperties.SetName(b,"Mode "+item.Item1);b.Background=S.ActivityMode==item.Item2?new SolidColorBrush(Color.FromArgb(40,accentColor.R,accentColor.G,accentColor.B)):Surface(18);modes.Children.Add(b);}dock.Children.Add(modes);
+        foreach(var item in new[]{("Auto","Auto"),("Normal","Normal"),("Gaming","Gaming"),("Developer","Developer")}){var b=Btn(item.Item1,()=>{S.ActivityMode=item.Item2;notificationUntil=DateTime.MinValue;SaveSettings();Apply();UpdateActivity();},58);AutomationProperties.SetName(b,"Mode "+item.Item1);b.Background=S.ActivityMode==item.Item2?new SolidColorBrush(Color.FromArgb(40,accentColor.R,accentColor.G,accentColor.B)):Surface(18);modes.Children.Add(b);}dock.Children.Add(modes);
         gamingStats.Foreground=acc;gamingStats.FontSize=22;gamingStats.FontWeight=FontWeights.SemiBold;gamingStats.Margin=new Thickness(0,18,0,8);dock.Children.Add(gamingStats);
         fpsValue.Foreground=acc;fpsValue.FontSize=30;fpsValue.FontWeight=FontWeights.SemiBold;dock.Children.Add(fpsValue);fpsDetails.Foreground=Glass(160);dock.Children.Add(fpsDetails);
         telemetryDetails.Foreground=Glass(160);dock.Children.Add(telemetryDetails);
@@ -504,7 +504,7 @@ public class IslandWindow:Window{
         if(Native.GetCursorPos(out var p)&&Native.GetWindowRect(h,out var r))over=p.X>=r.L-8&&p.X<=r.R+8 && p.Y>=r.T-8 && p.Y<=r.B+8;else over=false;
         if(!over)suppressHoverUntilExit=false;
         bool exp=pinned||(notes.IsKeyboardFocused||(S.ExpandOnHover&&activityModes.Mode!=ActivityMode.Gaming)&&over&&!suppressHoverUntilExit);
-        var now=DateTime.Now;bool notif=S.NotifyEnabled&&activityModes.Mode!=ActivityMode.Gaming&&now<nUntil;
+        var now=DateTime.Now;bool notif=S.NotifyEnabled&&activityModes.Mode!=ActivityMode.Gaming&&now<notificationUntil;
         battery.Visibility=S.ShowBattery&&Width>=180&&!notif?Visibility.Visible:Visibility.Collapsed;
         double minDynamicWidth=activityModes.Mode==ActivityMode.Gaming?340:activityModes.Mode==ActivityMode.Developer?260:0;
         double baseW=activityModes.Mode==ActivityMode.Normal?S.CollapsedW:Math.Max(S.CollapsedW,minDynamicWidth*S.TextScale);
