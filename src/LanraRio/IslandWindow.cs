@@ -127,12 +127,12 @@ public class IslandWindow:Window{
     bool TryStartFocus(int minutes,bool record)
     {
         if(tRun||tLeft>TimeSpan.Zero){MessageBox.Show("Une session existe déjà. Terminez-la ou réinitialisez le minuteur avant d’en commencer une autre.","LanraRio");return false;}
-        focusHistory=record?(DateTimeOffset.Now,minutes):null;AddMin(minutes);ToggleTimer();
+        pendingFocusSession=record?(DateTimeOffset.Now,minutes):null;AddMin(minutes);ToggleTimer();
         if(!S.ShowTimerTab){S.ShowTimerTab=true;SaveSettings();}
         page=1;pinned=true;Apply();
         return true;
     }
-    (DateTimeOffset Started,int Minutes)? focusHistory;
+    (DateTimeOffset Started,int Minutes)? pendingFocusSession;
     void SaveNotes(object sender,EventArgs e)
     {
         notesSaveTimer?.Stop();
@@ -258,7 +258,7 @@ public class IslandWindow:Window{
                 var timerRow=new Grid{Margin=new Thickness(0,3,0,12)};timerRow.ColumnDefinitions.Add(new(){Width=GridLength.Auto});timerRow.ColumnDefinitions.Add(new());timerRow.ColumnDefinitions.Add(new(){Width=GridLength.Auto});
                 var ring=new Grid{Width=54,Height=54,Margin=new Thickness(0,0,12,0)};ring.Children.Add(timerRing);var mark=new TextBlock{Text="\uE916",FontFamily=new FontFamily(IconFont),FontSize=23,Foreground=acc,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center};mark.SetResourceReference(TextBlock.ForegroundProperty,"AccentBrush");ring.Children.Add(mark);timerRow.Children.Add(ring);
                 var status=new StackPanel{VerticalAlignment=VerticalAlignment.Center};timerStatus=new TextBlock{Text="Session de concentration",Foreground=Glass(190),FontSize=11,TextTrimming=TextTrimming.CharacterEllipsis,MaxWidth=180,HorizontalAlignment=HorizontalAlignment.Left};status.Children.Add(timerStatus);status.Children.Add(timerLbl);Grid.SetColumn(status,1);timerRow.Children.Add(status);
-                var controls=new StackPanel{Orientation=Orientation.Horizontal,VerticalAlignment=VerticalAlignment.Center};timerToggleButton=IconButton("\uE768",ToggleTimer,"Démarrer",30);timerToggleButton.Margin=new Thickness(6,0,6,0);controls.Children.Add(timerToggleButton);var reset=IconButton("\uE72C",()=>{focusHistory=null;tRun=false;tLeft=TimeSpan.Zero;timerDuration=0;TimerTick();},"Réinitialiser",30);reset.Margin=new Thickness(0);controls.Children.Add(reset);Grid.SetColumn(controls,2);timerRow.Children.Add(controls);
+                var controls=new StackPanel{Orientation=Orientation.Horizontal,VerticalAlignment=VerticalAlignment.Center};timerToggleButton=IconButton("\uE768",ToggleTimer,"Démarrer",30);timerToggleButton.Margin=new Thickness(6,0,6,0);controls.Children.Add(timerToggleButton);var reset=IconButton("\uE72C",()=>{pendingFocusSession=null;tRun=false;tLeft=TimeSpan.Zero;timerDuration=0;TimerTick();},"Réinitialiser",30);reset.Margin=new Thickness(0);controls.Children.Add(reset);Grid.SetColumn(controls,2);timerRow.Children.Add(controls);
                 timerLbl.HorizontalAlignment=HorizontalAlignment.Left;timerLbl.Margin=new Thickness(0);timerStack.Children.Add(timerRow);
                 var actions=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Center};
                 foreach(var minutes in new[]{1,5,10,25}){var b=Btn("+"+minutes,()=>AddMin(minutes),42);b.ToolTip=$"Ajouter {minutes} minute{(minutes>1?"s":"")}";AutomationProperties.SetName(b,(string)b.ToolTip);actions.Children.Add(b);}
@@ -473,7 +473,7 @@ public class IslandWindow:Window{
             if(tLeft<=TimeSpan.Zero)
             {
                 tRun=false;tLeft=TimeSpan.Zero;
-                if(focusHistory is var session&&session!=null){focusHistory=null;try{ProductivityWorkspace.Shared.RecordPomodoro(session.Value.Started,session.Value.Minutes,false,true);}catch(Exception ex) when(ex is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException){Trace.TraceWarning("Historique de concentration non enregistré ({0}).",ex.GetType().Name);MessageBox.Show("La session est terminée mais son historique n’a pas pu être enregistré.","LanraRio");}}
+                if(pendingFocusSession is var session&&session!=null){pendingFocusSession=null;try{ProductivityWorkspace.Shared.RecordPomodoro(session.Value.Started,session.Value.Minutes,false,true);}catch(Exception ex) when(ex is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException){Trace.TraceWarning("Historique de concentration non enregistré ({0}).",ex.GetType().Name);MessageBox.Show("La session est terminée mais son historique n’a pas pu être enregistré.","LanraRio");}}
                 Notify("Minuteur terminé !","Session de concentration");
                 if(activityModes.Mode!=ActivityMode.Gaming)System.Media.SystemSounds.Asterisk.Play();
             }
