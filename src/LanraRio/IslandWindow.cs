@@ -127,7 +127,7 @@ public class IslandWindow:Window{
     bool TryStartFocus(int minutes,bool record)
     {
         if(tRun||tLeft>TimeSpan.Zero){MessageBox.Show("Une session existe déjà. Terminez-la ou réinitialisez le minuteur avant d’en commencer une autre.","LanraRio");return false;}
-        pendingFocusSession=record?(DateTimeOffset.Now,minutes):null;AddMin(minutes);ToggleTimer();
+        pendingFocusSession=record?(DateTimeOffset.Now,minutes):null;AddTimerMinutes(minutes);ToggleTimer();
         if(!S.ShowTimerTab){S.ShowTimerTab=true;SaveSettings();}
         page=1;pinned=true;Apply();
         return true;
@@ -261,7 +261,7 @@ public class IslandWindow:Window{
                 var controls=new StackPanel{Orientation=Orientation.Horizontal,VerticalAlignment=VerticalAlignment.Center};timerToggleButton=IconButton("\uE768",ToggleTimer,"Démarrer",30);timerToggleButton.Margin=new Thickness(6,0,6,0);controls.Children.Add(timerToggleButton);var reset=IconButton("\uE72C",()=>{pendingFocusSession=null;tRun=false;tLeft=TimeSpan.Zero;timerDuration=0;TimerTick();},"Réinitialiser",30);reset.Margin=new Thickness(0);controls.Children.Add(reset);Grid.SetColumn(controls,2);timerRow.Children.Add(controls);
                 timerLbl.HorizontalAlignment=HorizontalAlignment.Left;timerLbl.Margin=new Thickness(0);timerStack.Children.Add(timerRow);
                 var actions=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Center};
-                foreach(var minutes in new[]{1,5,10,25}){var b=Btn("+"+minutes,()=>AddMin(minutes),42);b.ToolTip=$"Ajouter {minutes} minute{(minutes>1?"s":"")}";AutomationProperties.SetName(b,(string)b.ToolTip);actions.Children.Add(b);}
+                foreach(var minutes in new[]{1,5,10,25}){var b=Btn("+"+minutes,()=>AddTimerMinutes(minutes),42);b.ToolTip=$"Ajouter {minutes} minute{(minutes>1?"s":"")}";AutomationProperties.SetName(b,(string)b.ToolTip);actions.Children.Add(b);}
                 timerStack.Children.Add(actions);
                 timerPanel=Panel(timerStack);
             }
@@ -399,7 +399,7 @@ public class IslandWindow:Window{
         overlayDetails.Foreground=Glass(160);dock.Children.Add(overlayDetails);
         developerTimer.Foreground=Brushes.White;developerTimer.Margin=new Thickness(0,18,0,5);dock.Children.Add(developerTimer);
         var tools=new WrapPanel();
-        var focus=Btn("Concentration 25 min",()=>{if(tRun||tLeft>TimeSpan.Zero){page=1;Apply();return;}AddMin(25);ToggleTimer();page=1;Apply();},132);focus.IsEnabled=S.ShowTimerTab;tools.Children.Add(focus);
+        var focus=Btn("Concentration 25 min",()=>{if(tRun||tLeft>TimeSpan.Zero){page=1;Apply();return;}AddTimerMinutes(25);ToggleTimer();page=1;Apply();},132);focus.IsEnabled=S.ShowTimerTab;tools.Children.Add(focus);
         tools.Children.Add(Btn("Mes notes",()=>{S.ShowNotes=true;SaveSettings();page=0;Apply();notes.Focus();},82));
         var apps=Btn("Mes outils",()=>{page=3;Apply();},82);apps.IsEnabled=S.ShowAppsTab;tools.Children.Add(apps);
         tools.Children.Add(Btn("Configurer les apps",OpenSettings,130));
@@ -451,7 +451,7 @@ public class IslandWindow:Window{
         }
         finally{weatherLoading=false;weatherRefresh.IsEnabled=S.WeatherCity!=null;}
     }
-    void AddMin(int m)
+    void AddTimerMinutes(int m)
     {
         if(!tRun&&tLeft<=TimeSpan.Zero)timerDuration=0;
         if(tRun)tEnd=tEnd.AddMinutes(m);
