@@ -117,7 +117,7 @@ public sealed partial class GoogleCalendarService : IGoogleCalendarService
     {
         if (!IsConfigured)
         {
-            throw new GoogleCalendarException(ConfigurationError ?? "La connexion Google n'est pas configurée dans cette version d'LanraRio (identifiants OAuth de l'application absents).");
+            throw new GoogleCalendarException(ConfigurationError ?? GoogleOAuthConfiguration.MissingMessage);
         }
     }
 
