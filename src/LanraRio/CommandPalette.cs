@@ -54,7 +54,7 @@ public sealed class CommandPalette : Window
     private void RunSelected()
     {
         if (results.SelectedItem is not IslandCommand command) return; Close();
-        try { command.Execute(); } catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception or System.IO.IOException or UnauthorizedAccessException)
+        try { command.Execute(); } catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception or IOException or UnauthorizedAccessException)
         {
             Trace.TraceWarning("Commande LanraRio impossible ({0}).", ex.GetType().Name);
             MessageBox.Show("Impossible d’exécuter cette commande. Vérifiez la ressource et ses autorisations.", "LanraRio", MessageBoxButton.OK, MessageBoxImage.Warning);
