@@ -5,6 +5,7 @@ using Google.Apis.Auth.OAuth2;
 using Google.Apis.Auth.OAuth2.Flows;
 using Google.Apis.Auth.OAuth2.Responses;
 using Google.Apis.Calendar.v3;
+using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Http;
 using Google.Apis.Services;
 using Google.Apis.Util.Store;
@@ -252,7 +253,7 @@ public sealed partial class GoogleCalendarService : IGoogleCalendarService
     }
 
     private async Task ReadEventsAsync(CalendarService api, StoredGoogleAccount account,
-        Google.Apis.Calendar.v3.Data.CalendarListEntry calendar, DateTimeOffset now, DateTimeOffset until,
+        CalendarListEntry calendar, DateTimeOffset now, DateTimeOffset until,
         List<GoogleAgendaEvent> result, List<string> warnings, CancellationToken token)
     {
         string? pageToken = null;
@@ -288,8 +289,8 @@ public sealed partial class GoogleCalendarService : IGoogleCalendarService
         warnings.Add("Un agenda contient beaucoup d'événements : sa liste est partielle.");
     }
 
-    internal static GoogleAgendaEvent? ParseEvent(Google.Apis.Calendar.v3.Data.Event item,
-        StoredGoogleAccount account, Google.Apis.Calendar.v3.Data.CalendarListEntry calendar,
+    internal static GoogleAgendaEvent? ParseEvent(Event item,
+        StoredGoogleAccount account, CalendarListEntry calendar,
         DateTimeOffset now, DateTimeOffset until)
     {
         if (item.Status == "cancelled" || item.Attendees?.Any(person => person.Self == true && person.ResponseStatus == "declined") == true ||
@@ -304,7 +305,7 @@ public sealed partial class GoogleCalendarService : IGoogleCalendarService
                 entry.EntryPointType == "video" && CalendarCompanion.IsMeetingLink(entry.Uri))?.Uri);
     }
 
-    private static DateTimeOffset EventDate(Google.Apis.Calendar.v3.Data.EventDateTime value, string? calendarZone, bool allDay)
+    private static DateTimeOffset EventDate(EventDateTime value, string? calendarZone, bool allDay)
     {
         if (!allDay && value.DateTimeDateTimeOffset is { } exact) return exact.ToLocalTime();
         var text = allDay ? value.Date : value.DateTimeRaw;
