@@ -43,10 +43,10 @@ public sealed class CalendarCompanion : IDisposable
         loading = true; int current = revision;
         try
         {
-            var items = await service.GetAgendaAsync(cancellation.Token);
+            var result = await service.GetAgendaAsync(cancellation.Token);
             if (disposed || current != revision) return;
-            agenda = items.Events.OrderBy(item => item.Start).ToArray(); Status = string.Join("\n", items.Warnings);
-            nextRefresh = clock().AddMinutes(items.Warnings.Count > 0 ? 1 : 2);
+            agenda = result.Events.OrderBy(item => item.Start).ToArray(); Status = string.Join("\n", result.Warnings);
+            nextRefresh = clock().AddMinutes(result.Warnings.Count > 0 ? 1 : 2);
         }
         catch (OperationCanceledException) when (disposed) { }
         catch (Exception ex)
