@@ -157,11 +157,11 @@ public sealed class GoogleCalendarView : UserControl
         for (int offset = 0; offset < 7; offset++)
         {
             DateTime day = firstDay.AddDays(offset);
-            bool selected = selectedDay is { } value && value == day, current = day == DateTime.Today, has = agenda.Any(item => OccursOn(item, day));
+            bool selected = selectedDay is { } value && value == day, current = day == DateTime.Today, hasEvents = agenda.Any(item => OccursOn(item, day));
             StackPanel chip = new();
             chip.Children.Add(new TextBlock { Text = day.ToString("ddd", culture).TrimEnd('.'), Foreground = selected ? Brushes.White : Muted, FontSize = 9, HorizontalAlignment = HorizontalAlignment.Center });
             chip.Children.Add(new TextBlock { Text = day.ToString("dd", culture), FontSize = 16, FontWeight = selected || current ? FontWeights.SemiBold : FontWeights.Normal, Foreground = selected || current ? Brushes.White : Muted, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 3, 0, 3) });
-            chip.Children.Add(new Border { Width = 4, Height = 4, CornerRadius = new CornerRadius(2), Background = has ? (selected ? Brushes.White : Accent) : Brushes.Transparent, HorizontalAlignment = HorizontalAlignment.Center });
+            chip.Children.Add(new Border { Width = 4, Height = 4, CornerRadius = new CornerRadius(2), Background = hasEvents ? (selected ? Brushes.White : Accent) : Brushes.Transparent, HorizontalAlignment = HorizontalAlignment.Center });
             bool created = offset >= days.Children.Count;
             Button button = created ? new Button() : (Button)days.Children[offset];
             button.Content = chip;
@@ -180,7 +180,7 @@ public sealed class GoogleCalendarView : UserControl
             }
             NameControl(button, "Afficher le " + day.ToString("D", culture));
             AutomationProperties.SetItemStatus(button, selected ? "Sélectionné" : "Non sélectionné");
-            AutomationProperties.SetHelpText(button, has ? "Des événements sont prévus ce jour." : "Aucun événement chargé pour ce jour.");
+            AutomationProperties.SetHelpText(button, hasEvents ? "Des événements sont prévus ce jour." : "Aucun événement chargé pour ce jour.");
         }
         allDays.BorderBrush = selectedDay is null ? Accent : Outline;
         AutomationProperties.SetItemStatus(allDays, selectedDay is null ? "Sélectionné" : "Non sélectionné");
