@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -148,7 +149,7 @@ public sealed class GoogleCalendarView : UserControl
     private void RenderDays()
     {
         if (firstDay != DateTime.Today) { firstDay = DateTime.Today; if (selectedDay is DateTime stale && (stale < firstDay || stale > firstDay.AddDays(6))) selectedDay = null; }
-        System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+        CultureInfo culture = CultureInfo.CurrentCulture;
         DateTime focus = selectedDay ?? firstDay;
         heroDay.Text = focus.ToString("dd", culture);
         heroMonth.Text = culture.TextInfo.ToTitleCase(focus.ToString("MMMM yyyy", culture));
@@ -354,7 +355,7 @@ public sealed class GoogleCalendarView : UserControl
         page = Math.Clamp(page, 0, Math.Max(0, (filtered.Count - 1) / 3));
         navigation.Visibility = filtered.Count > 3 ? Visibility.Visible : Visibility.Collapsed;
         previous.IsEnabled = page > 0; next.IsEnabled = (page + 1) * 3 < filtered.Count; pageLabel.Text = $"{page + 1} / {Math.Max(1, (filtered.Count + 2) / 3)}";
-        agendaTitle.Text = selectedDay is { } shownDay ? shownDay.ToString("dddd d MMMM", System.Globalization.CultureInfo.CurrentCulture) : "Votre agenda";
+        agendaTitle.Text = selectedDay is { } shownDay ? shownDay.ToString("dddd d MMMM", CultureInfo.CurrentCulture) : "Votre agenda";
         eventCount.Text = $"{filtered.Count} événement{(filtered.Count == 1 ? "" : "s")} · {(selectedDay is null ? "À venir sur 7 jours" : "Journée sélectionnée")}";
         if (filtered.Count == 0)
         {
@@ -376,7 +377,7 @@ public sealed class GoogleCalendarView : UserControl
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             row.ColumnDefinitions.Add(new ColumnDefinition());
             StackPanel badge = new() { Width = 36, VerticalAlignment = VerticalAlignment.Center };
-            badge.Children.Add(new TextBlock { Text = shown.ToString("MMM", System.Globalization.CultureInfo.CurrentCulture).ToUpper(System.Globalization.CultureInfo.CurrentCulture), FontSize = 9, Foreground = first ? Accent : Muted, HorizontalAlignment = HorizontalAlignment.Center });
+            badge.Children.Add(new TextBlock { Text = shown.ToString("MMM", CultureInfo.CurrentCulture).ToUpper(CultureInfo.CurrentCulture), FontSize = 9, Foreground = first ? Accent : Muted, HorizontalAlignment = HorizontalAlignment.Center });
             badge.Children.Add(new TextBlock { Text = shown.ToString("dd"), FontSize = 23, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center });
             row.Children.Add(new Border { Child = badge, CornerRadius = new CornerRadius(10), Background = first ? Brush(9, 29, 48) : Brush(17, 20, 27), BorderBrush = first ? Brush(25, 69, 106) : Outline, BorderThickness = new Thickness(1), Padding = new Thickness(3, 5, 3, 5), Margin = new Thickness(0, 0, 10, 0) });
             StackPanel details = new() { VerticalAlignment = VerticalAlignment.Center };
