@@ -213,13 +213,13 @@ public sealed partial class GoogleCalendarService : IGoogleCalendarService
     private async Task ReadCalendarsAsync(CalendarService api, StoredGoogleAccount account, DateTimeOffset now,
         DateTimeOffset until, List<GoogleAgendaEvent> result, List<string> warnings, CancellationToken token)
     {
-        string? calendarPage = null;
+        string? calendarPageToken = null;
         var calendarCount = 0;
         for (var page = 0; page < options.MaxCalendarPages; page++)
         {
             var calendarRequest = api.CalendarList.List();
             calendarRequest.MaxResults = options.CalendarPageSize;
-            calendarRequest.PageToken = calendarPage;
+            calendarRequest.PageToken = calendarPageToken;
             calendarRequest.ShowDeleted = false;
             calendarRequest.ShowHidden = false;
             var calendars = await calendarRequest.ExecuteAsync(token).ConfigureAwait(false);
@@ -246,8 +246,8 @@ public sealed partial class GoogleCalendarService : IGoogleCalendarService
                     return;
                 }
             }
-            calendarPage = calendars.NextPageToken;
-            if (string.IsNullOrEmpty(calendarPage)) return;
+            calendarPageToken = calendars.NextPageToken;
+            if (string.IsNullOrEmpty(calendarPageToken)) return;
         }
         warnings.Add("Trop d'agendas : la liste affichée est partielle.");
     }
