@@ -1,4 +1,3 @@
-#pragma warning disable CS1591
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -8,7 +7,7 @@ using System.Text.Json;
 
 public class Settings {
     public static class ActivityModes { public const string Auto = "Auto", Normal = "Normal", Gaming = "Gaming", Developer = "Developer"; }
-    private static readonly string P = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LanraRio", "settings.json");
+    private static readonly string P = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LanraRio", "settings.json");
     public static Settings Current = Load(P);
     public string Accent = "#168CFF"; public string Background = "#000000";
     public double Opacity = 1, CornerRadius = 22, TextScale = 1;
