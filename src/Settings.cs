@@ -7,8 +7,8 @@ using System.Text.Json;
 
 public class Settings {
     public static class ActivityModes { public const string Auto = "Auto", Normal = "Normal", Gaming = "Gaming", Developer = "Developer"; }
-    private static readonly string P = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LanraRio", "settings.json");
-    public static Settings Current = Load(P);
+    private static readonly string DefaultPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LanraRio", "settings.json");
+    public static Settings Current = Load(DefaultPath);
     public string Accent = "#168CFF"; public string Background = "#000000";
     public double Opacity = 1, CornerRadius = 22, TextScale = 1;
     public double CollapsedW = 190, CollapsedH = 34, ExpandedW = 540, ExpandedH = 190;
@@ -45,7 +45,7 @@ public class Settings {
     public bool CalendarReminders;
     public bool CalendarCompact;
     public List<AppItem> Apps = [];
-    private string storagePath = P;
+    private string storagePath = DefaultPath;
     // Parameterless constructor used by deserializers.
     public Settings() { }
     // Default settings bound to a specific storage file.
