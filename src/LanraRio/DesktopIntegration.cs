@@ -20,7 +20,7 @@ public sealed class DesktopIntegration : IDisposable
     readonly Action toggle, displayChanged, openCommands;
     readonly Forms.NotifyIcon icon;
     readonly System.Drawing.Icon? ownIcon;
-    bool shortcut;
+    bool shortcutsEnabled;
 
     public DesktopIntegration(Window window, Action toggle, Action openSettings, Action displayChanged, Action quit, Action openCommands)
     {
@@ -43,8 +43,8 @@ public sealed class DesktopIntegration : IDisposable
     /// <summary>Raccourcis globaux : Ctrl+Alt+Espace ouvre ou referme l'île, Ctrl+Alt+K ouvre la palette de commandes.</summary>
     public void UpdateShortcut(bool enabled)
     {
-        if (enabled == shortcut) return;
-        shortcut = enabled;
+        if (enabled == shortcutsEnabled) return;
+        shortcutsEnabled = enabled;
         if (!enabled) { UnregisterHotKey(handle, ToggleId); UnregisterHotKey(handle, CommandsId); return; }
         if (!RegisterHotKey(handle, ToggleId, ModControl | ModAlt | ModNoRepeat, VkSpace))
             Trace.TraceWarning("Raccourci Ctrl+Alt+Espace indisponible (erreur {0}) : déjà pris par une autre application ?", Marshal.GetLastWin32Error());
