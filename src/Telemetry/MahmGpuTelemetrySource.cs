@@ -132,17 +132,17 @@ public sealed class MahmGpuTelemetrySource : IGpuTelemetrySource
             for (uint entryIndex = 0; entryIndex < headerEntries; entryIndex++)
             {
                 var entry = headerSize + (long)entryIndex * entrySize;
-                var sourceId = view.ReadUInt32(entry + EntryDataOffset + 16);
+                var gpu = view.ReadUInt32(entry + EntryDataOffset + 16);
                 var sourceChannel = view.ReadUInt32(entry + EntryDataOffset + 20);
-                if (sourceId == GlobalSource ||
-                    sourceId >= 64 ||
+                if (gpu == GlobalSource ||
+                    gpu >= 64 ||
                     sourceChannel is not (GpuTemperatureId or GpuUsageId))
                     continue;
-                if (gpuIndex is { } device && sourceId != device)
+                if (gpuIndex is { } device && gpu != device)
                     continue;
 
                 var data = view.ReadSingle(entry + EntryDataOffset);
-                devices.TryGetValue(sourceId, out var current);
+                devices.TryGetValue(gpu, out var current);
                 if (sourceChannel == GpuTemperatureId &&
                     current.Temperature is null &&
                     ValidTemperature(data))
@@ -151,7 +151,7 @@ public sealed class MahmGpuTelemetrySource : IGpuTelemetrySource
                     current.Usage is null &&
                     ValidUsage(data))
                     current.Usage = Math.Min(100, data);
-                devices[sourceId] = current;
+                devices[gpu] = current;
             }
 
             var after = view.ReadInt32(20);
