@@ -65,19 +65,19 @@ public sealed class RtssFpsSource : IFpsSource
     {
         uint recording = view.ReadUInt32(position + 284);
         uint startTick = view.ReadUInt32(position + 288);
-        uint now = view.ReadUInt32(position + 292);
-        uint startMeasuringTime = view.ReadUInt32(position + 300);
+        uint endTick = view.ReadUInt32(position + 292);
+        uint measurementCount = view.ReadUInt32(position + 300);
         uint minimum = view.ReadUInt32(position + 304);
         uint average = view.ReadUInt32(position + 308);
         uint maximum = view.ReadUInt32(position + 312);
-        uint duration = now - startTick;
-        if (startTick == 0 || startMeasuringTime == 0 || duration == 0 ||
+        uint duration = endTick - startTick;
+        if (startTick == 0 || measurementCount == 0 || duration == 0 ||
             duration > int.MaxValue || maximum == 0 ||
             maximum > 100000 || minimum > average || average > maximum)
             return null; // session interrompue ou non initialisée : ne pas publier de valeur fausse.
         return new RtssSessionStats(
             minimum / 10.0, average / 10.0, maximum / 10.0,
-            TimeSpan.FromMilliseconds(duration), startMeasuringTime, (recording & 1) != 0);
+            TimeSpan.FromMilliseconds(duration), measurementCount, (recording & 1) != 0);
     }
 
     internal static FpsReading ReadSnapshot(
