@@ -120,22 +120,22 @@ public sealed class RtssFpsSource : IFpsSource
             {
                 uint startCounter = view.ReadUInt32(position + 268);
                 uint endCounter = view.ReadUInt32(position + 272);
-                uint measurementCount = view.ReadUInt32(position + 276);
+                uint frames = view.ReadUInt32(position + 276);
                 uint duration = endCounter - startCounter;
                 uint ageMilliseconds = now - endCounter;
                 if (identifier != view.ReadUInt32(position) ||
                     startCounter != view.ReadUInt32(position + 268) ||
                     endCounter != view.ReadUInt32(position + 272) ||
-                    measurementCount != view.ReadUInt32(position + 276))
+                    frames != view.ReadUInt32(position + 276))
                     continue;
                 if (startCounter == 0 || duration == 0 || duration > 10000 ||
-                    ageMilliseconds > 3000 || measurementCount == 0)
+                    ageMilliseconds > 3000 || frames == 0)
                     break;
                 uint frameTimeMicroseconds = view.ReadUInt32(position + 280);
                 double? frameTimeMilliseconds = frameTimeMicroseconds is > 0 and <= 10_000_000
                     ? frameTimeMicroseconds / 1000.0 : null;
                 return new FpsReading(
-                    1000d * measurementCount / duration, "FPS du jeu · RTSS / MSI Afterburner",
+                    1000d * frames / duration, "FPS du jeu · RTSS / MSI Afterburner",
                     frameTimeMilliseconds, entrySize >= StatsPrefix
                         ? ReadStats(view, position) : null, endCounter);
             }
